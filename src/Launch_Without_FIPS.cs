@@ -64,6 +64,7 @@ namespace Launch_Without_FIPS
                     return;
 
                 fipsKey.SetValue("Enabled", 1, RegistryValueKind.DWord);
+                fipsKey.Close();
 
                 Enabled?.Invoke();
             }
@@ -85,6 +86,7 @@ namespace Launch_Without_FIPS
                     return;
 
                 fipsKey.SetValue("Enabled", 0, RegistryValueKind.DWord);
+                fipsKey.Close();
 
                 Disabled?.Invoke();
             }
