@@ -102,8 +102,10 @@ namespace Launch_Without_FIPS
                 Registry.LocalMachine.OpenSubKey(
                     @"System\CurrentControlSet\Control\Lsa\FIPSAlgorithmPolicy", false);
 
-            // The stored DWORD counts as enabled only when it equals 1.
-            if (fipsKey != null) return (int) fipsKey.GetValue("Enabled") == 1;
+            // The stored DWORD counts as enabled only when it equals 1; a missing value counts as off.
+            if (fipsKey != null)
+                using (fipsKey)
+                    return (int?) fipsKey.GetValue("Enabled") == 1;
 
             return null;
         }
@@ -130,6 +132,8 @@ namespace Launch_Without_FIPS
                 return;
             }
 
+            var wasEnabled = FIPSManager.IsEnabled;
+
             if (FIPSManager.IsEnabled)
             {
                 FIPSManager.IsEnabled = false;
@@ -143,7 +147,7 @@ namespace Launch_Without_FIPS
                 LaunchProgram(args[0]);
             }
 
-            if (!FIPSManager.IsEnabled) FIPSManager.IsEnabled = true;
+            if (wasEnabled && !FIPSManager.IsEnabled) FIPSManager.IsEnabled = true;
         }
 
         private static void LaunchProgram(string filePath)

@@ -49,6 +49,11 @@ namespace Launch_Without_FIPS.Tests
             Assert.Contains(">0<", File.ReadAllText(_dir + "/seen"));
             Assert.True(File.Exists(_dir + "/ran"));
             Assert.Contains(">1<", Policy);
+
+            // With the policy already off, it stays off after the program ends.
+            File.WriteAllText(Key + "/values.xml", Policy.Replace(">1<", ">0<"));
+            Assert.Equal(0, Launch(Child));
+            Assert.Contains(">0<", Policy);
         }
 
         [Fact]
